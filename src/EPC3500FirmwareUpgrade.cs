@@ -260,9 +260,7 @@ namespace Evritor.EPC3500UpgradePlugin
 
                         if (!_httpManager.IsHTTPDeviceStatusValid(currentStatus))
                         {
-                            // This check is passed _deviceStatus, not the currentStatus that was
-                            // just read.
-                            if (_httpManager.IsHTTPDeviceStatusReturningInvalidData(_deviceStatus))
+                            if (_httpManager.IsHTTPDeviceStatusReturningInvalidData(currentStatus))
                             {
                                 logAndStatus = "Firmware Upgrade Step 2:The status information returned by the device appears corrupt.  Please power-cycle the device and try again";
                                 UpdateLogInfoAndProgressInfo(logAndStatus, logAndStatus, 100);
